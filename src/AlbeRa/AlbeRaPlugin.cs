@@ -12,9 +12,7 @@ using UnityEngine;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using ItemManager;
-using Jotunn.Extensions;
 using static PieceManager.MaterialReplacer;
 
 namespace AlbeRa
@@ -661,7 +659,7 @@ namespace AlbeRa
 
             // Registration happens after Bind so ConfigSync wraps the bound entry. With
             // SynchronizedConfig false the entry would stay local to each client.
-            SyncedConfigEntry<T> syncedConfigEntry = ConfigSync.AddConfigEntry(configEntry);
+            ConfigSync.Entry syncedConfigEntry = ConfigSync.AddConfigEntry(configEntry);
             syncedConfigEntry.SynchronizedConfig = synchronizedSetting;
 
             return configEntry;
