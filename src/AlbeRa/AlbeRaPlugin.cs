@@ -65,6 +65,11 @@ namespace AlbeRa
         /// holds only the last entry bound, the Horn Shield toggle.
         /// </summary>
         private ConfigEntryBase? _recipeIsActiveConfig;
+        /// <summary>
+        /// Holds the config watcher: one that nothing references stops raising events once the
+        /// garbage collector takes it.
+        /// </summary>
+        private FileSystemWatcher? _watcher;
 
         public void Awake()
         {
@@ -604,7 +609,7 @@ namespace AlbeRa
         /// </summary>
         private void SetupWatcher()
         {
-            FileSystemWatcher watcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
+            FileSystemWatcher watcher = _watcher = new(BepInEx.Paths.ConfigPath, ConfigFileName);
             watcher.Changed += ReadConfigValues;
             watcher.Created += ReadConfigValues;
             watcher.Renamed += ReadConfigValues;
