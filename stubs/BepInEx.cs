@@ -285,9 +285,9 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType)
+        {
+        }
 
         public abstract object Clamp(object value);
 

@@ -47,7 +47,6 @@ namespace UnityEngine
         internal Component Attach(Type type)
         {
             Component component = (Component)Activator.CreateInstance(type);
-            component.gameObject = this;
             Components.Add(component);
             return component;
         }
@@ -59,7 +58,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
     }
 
     public class MonoBehaviour : Component
