@@ -12,8 +12,8 @@ public class PluginTests(StartedPlugin started)
     public void Awake_registers_the_pieces_items_and_recipes()
     {
         Assert.Equal(7, Jotunn.Managers.PieceManager.Instance.PieceTables["_HammerPieceTable"]["Mithril Forge"].Count);
-        Assert.Equal(37 + 3, Jotunn.Managers.ItemManager.Instance.Items.Count);
-        Assert.Equal(22, Jotunn.Managers.ItemManager.Instance.Recipes.Count);
+        Assert.Equal(37 + 3 + 1, Jotunn.Managers.ItemManager.Instance.Items.Count);
+        Assert.Equal(22 + 2, Jotunn.Managers.ItemManager.Instance.Recipes.Count);
         Assert.NotNull(Jotunn.Managers.PrefabManager.Instance.GetPrefab("vfx_horn_staff_shield_sphere_Evtavel"));
     }
 
@@ -54,6 +54,9 @@ public class PluginTests(StartedPlugin started)
         Assert.Contains(Jotunn.Managers.ItemManager.Instance.Items, i => i.ItemPrefab.name == "BMM_Sunstone");
         Assert.Equal(4, StartedPlugin.Recipe("BMM_Black_Mitril").RecipeConfig.Requirements.Count);
         Assert.Equal(4, StartedPlugin.Recipe("LeatherHardenedWhite_Evtavel").RecipeConfig.Requirements.Count);
+        Assert.Equal(new[] { ("MithrilForge_Evtavel", 1), ("MithrilForge_ext1_Evtavel", 2) },
+            Jotunn.Managers.ItemManager.Instance.Recipes.Select(r => r.RecipeConfig)
+                .Where(r => r.Item == StartedPlugin.TwoStationItem).Select(r => (r.CraftingStation, r.MinStationLevel)));
     }
 
     [Fact]
@@ -68,7 +71,7 @@ public class PluginTests(StartedPlugin started)
         Throws("Missing Workshop prefab: mithrilforge_evtavel", () => ItemManager.PrefabManager.Load("albera", "mithrilforge_evtavel"));
         Throws("Missing ItemDrop: MithrilForge_Evtavel", () => new ItemManager.Item("albera", "MithrilForge_Evtavel"));
         Throws("Missing Piece: BMM_Sunstone", () => new PieceManager.BuildPiece("albera", "BMM_Sunstone"));
-        Throws("Jotunn rejected Workshop item: BMM_Sunstone", ItemManager.Item.RegisterAll);
+        Throws($"Jotunn rejected Workshop item: {StartedPlugin.TwoStationItem}", ItemManager.Item.RegisterAll);
         Throws("Jotunn rejected Workshop piece: MithrilForge_Evtavel", PieceManager.BuildPiece.RegisterAll);
     }
 

@@ -12,7 +12,8 @@ using Xunit;
 /// <summary>
 /// The plug-in, started once as the host starts it, after MithrilMine has registered three of its
 /// items (BMM_Meteorite has no ItemDrop, BMM_Warpstone is absent) and with the Mirror helmet's
-/// recipe toggled off in the file. The console is kept.
+/// recipe toggled off in the file, and with one more item queued first, crafted at two stations.
+/// The console is kept.
 /// </summary>
 public sealed class StartedPlugin
 {
@@ -30,10 +31,17 @@ public sealed class StartedPlugin
             Jotunn.Managers.ItemManager.Instance.AddItem(new CustomItem(prefab, true));
         }
         Jotunn.Managers.PrefabManager.Instance.AddPrefab(new GameObject("BMM_Meteorite"));
+        ItemManager.PrefabManager.RegisterAssetBundle("albera");
+        ItemManager.PrefabManager.Load("albera", TwoStationItem).AddComponent<ItemDrop>();
+        ItemManager.Item twoStations = new("albera", TwoStationItem);
+        twoStations.Crafting.Add("MithrilForge_Evtavel", 1);
+        twoStations.Crafting.Add("MithrilForge_ext1_Evtavel", 2);
         Console.SetOut(_console = TextWriter.Synchronized(_output));
         Host = new GameObject("BepInEx_Manager");
         Plugin = Host.AddComponent<AlbeRaPlugin>();
     }
+
+    public const string TwoStationItem = "fx_horn_staff_shield_hit_Evtavel";
 
     public string ConfigFile => Path.Combine(Paths.ConfigPath, "Evtavel.AlbeRa.cfg");
     public GameObject Host { get; }

@@ -84,6 +84,7 @@ public sealed class Item
 
             // Produces one recipe per station entry. With no stations the item is registered
             // without any recipe.
+            int recipeNumber = 0;
             foreach ((string station, int level) in item.Crafting.Stations)
             {
                 List<string> missingMines = new();
@@ -105,9 +106,11 @@ public sealed class Item
                 }
 
                 // Enabled when there is no toggle, or when the toggle's boxed value converts to 1.
+                // The first recipe keeps the plain name; later station entries are numbered from 2.
                 RecipeConfig cfg = new()
                 {
-                    Name = $"{item.Prefab.name}_Recipe_Custom",
+                    Name = ++recipeNumber == 1 ? $"{item.Prefab.name}_Recipe_Custom"
+                        : $"{item.Prefab.name}_Recipe_Custom{recipeNumber}",
                     Item = item.Prefab.name,
                     Amount = item.CraftAmount,
                     CraftingStation = station,
