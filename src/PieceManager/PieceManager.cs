@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using UnityEngine;
-using static AlbeRa.AlbeRaPlugin;
 
 namespace PieceManager;
 
