@@ -56,7 +56,7 @@ namespace AlbeRa
             On = 1,
             Off = 0
         }
-        private static ConfigEntry<Toggle>? _serverConfigLocked = null!;
+        private static ConfigEntry<Toggle>? _serverConfigLocked;
         /// <summary>
         /// This field is reused for every item. Each item keeps the reference it was given at
         /// assignment, so reassigning the field later does not affect earlier items. After Awake it

@@ -19,7 +19,7 @@ public static class PrefabManager
 
     public static AssetBundle RegisterAssetBundle(string name)
     {
-        if (Bundles.TryGetValue(name, out AssetBundle cached)) return cached;
+        if (Bundles.TryGetValue(name, out AssetBundle? cached)) return cached;
         using Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"AlbeRa.assets.{name}") ??
             throw new InvalidOperationException($"Workshop AssetBundle resource missing: {name}");
         AssetBundle bundle = AssetBundle.LoadFromStream(stream);
