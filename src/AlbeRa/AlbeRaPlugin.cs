@@ -582,10 +582,9 @@ namespace AlbeRa
             ItemManager.Item.RegisterAll();
             PieceManager.BuildPiece.RegisterAll();
 
-            Assembly assembly = Assembly.GetExecutingAssembly();
             // Patches every Harmony-annotated class in this assembly. This runs after
             // registration, so the items and pieces exist by the time the patches are applied.
-            _harmony.PatchAll(assembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
             // The watcher starts last, so a file event cannot trigger a reload while entries are
             // still being bound.
             SetupWatcher();
