@@ -30,13 +30,13 @@ public sealed class BuildPiece
     {
         foreach (BuildPiece p in Pieces)
         {
-            Piece m = p.Prefab.GetComponent<Piece>();
+            Piece piece = p.Prefab.GetComponent<Piece>();
             PieceConfig cfg = new()
             {
                 PieceTable = "_HammerPieceTable",
                 Category = p.Category.Value,
-                Enabled = m.m_enabled,
-                AllowedInDungeons = m.m_allowedInDungeons
+                Enabled = piece.m_enabled,
+                AllowedInDungeons = piece.m_allowedInDungeons
             };
 
             // Requirements keep insertion order, and duplicate items are kept, each as its own
