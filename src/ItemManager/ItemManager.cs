@@ -105,7 +105,7 @@ public sealed class Item
                     continue;
                 }
 
-                // Enabled when there is no toggle, or when the toggle's boxed value converts to 1.
+                // Enabled when there is no toggle, or when the toggle's boxed value converts to On.
                 // The first recipe keeps the plain name; later station entries are numbered from 2.
                 RecipeConfig cfg = new()
                 {
@@ -115,7 +115,7 @@ public sealed class Item
                     Amount = item.CraftAmount,
                     CraftingStation = station,
                     MinStationLevel = level,
-                    Enabled = item.RecipeIsActive is null || Convert.ToInt32(item.RecipeIsActive.BoxedValue) == 1
+                    Enabled = item.RecipeIsActive is null || Convert.ToInt32(item.RecipeIsActive.BoxedValue) == (int)Toggle.On
                 };
 
                 foreach (KeyValuePair<string, int> req in item.RequiredItems.Values)
